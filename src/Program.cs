@@ -131,7 +131,9 @@ namespace Calnenia
         }
 
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); Native.DarkFrame(Handle); }
-        protected override void OnShown(EventArgs e) { base.OnShown(e); Native.DarkFrame(Handle); }
+        // Mono raises Shown even when Load has already closed the form (no WebView2 runtime), so a
+        // disposed form is left alone there.
+        protected override void OnShown(EventArgs e) { base.OnShown(e); if (!IsDisposed) Native.DarkFrame(Handle); }
         protected override void WndProc(ref Message m)
         {
             // When the window receives Native.WM_SHOWME it is restored and raised, then the
