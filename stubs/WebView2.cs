@@ -311,7 +311,7 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 if (n.Ancestors().Any(a => skip.Contains(a.Name))) continue;
                 string text = WebUtility.HtmlDecode(n.InnerText ?? "").Trim();
-                if (n.NodeType == HtmlNodeType.Text && text.Length > 0 && !skip.Contains(n.ParentNode.Name))
+                if (n.NodeType == HtmlNodeType.Text && text.Length > 0)
                     body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(Math.Max(200, Width - 60), 0) });
                 else if (n.Name == "a" && n.Attributes["href"] != null)
                 {
