@@ -178,7 +178,7 @@ namespace Calnenia.Tests
             Assert.Equal("en", S.Lang);
             Assert.Equal(FormStartPosition.Manual, again.StartPosition);
             Assert.Equal(new System.Drawing.Rectangle(40, 30, 1000, 700), Ui.Run(() => again.Bounds));
-            Ui.Run(() => { Ui.Get<NotifyIcon>(again, "tray").Dispose(); again.Dispose(); });
+            Ui.Drop(again);
         }
 
         [Fact]

@@ -90,23 +90,22 @@ namespace Calnenia.Tests
                 File.WriteAllLines(Path.Combine(Ui.Data, "Calnenia", "settings.txt"), lines);
                 return Ui.Run(() => new MainForm(null, null));
             };
-            Action<MainForm> drop = f => Ui.Run(() => { Ui.Get<NotifyIcon>(f, "tray").Dispose(); f.Dispose(); });
 
             var off = start(new[] { "lang=en", "bounds=9000,9000,1000,700", "max=0" });
             Assert.Equal(FormStartPosition.CenterScreen, off.StartPosition);
             Assert.Equal(new Size(1280, 820), off.Size);
-            drop(off);
+            Ui.Drop(off);
 
             var small = start(new[] { "bounds=10,10,800,500" });
             Assert.Equal(FormStartPosition.CenterScreen, small.StartPosition);
             Assert.Equal(new Size(1280, 820), small.Size);
-            drop(small);
+            Ui.Drop(small);
 
             // A malformed bounds value stops the reading: the language before it holds, "max" is never read.
             var bad = start(new[] { "lang=ar", "bounds=10,10,x", "max=1" });
             Assert.Equal("ar", S.Lang);
             Assert.Equal(FormWindowState.Normal, bad.WindowState);
-            drop(bad);
+            Ui.Drop(bad);
         }
     }
 }

@@ -74,6 +74,9 @@ namespace Calnenia.Tests
 
         public static void Close(MainForm f) { Run(() => f.Close()); }
 
+        /// <summary>Ends a window that was made but never shown, which Close leaves alone.</summary>
+        public static void Drop(MainForm f) { Run(() => { Get<NotifyIcon>(f, "tray").Dispose(); f.Dispose(); }); }
+
         public static object Call(object o, string method, params object[] args)
         {
             var t = o as Type ?? o.GetType();
