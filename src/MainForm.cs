@@ -237,6 +237,9 @@ namespace Calnenia
             if (url.StartsWith("about:") || url.StartsWith("data:")) return;
             if (IsSite(url))
             {
+                // The new page's title arrives before its load completes, so the offline page's
+                // hold on the title ends here.
+                offlineShown = false;
                 // never send anyone over plain http
                 if (url.StartsWith("http://")) { e.Cancel = true; web.CoreWebView2.Navigate("https://" + url.Substring(7)); }
                 return;

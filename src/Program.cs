@@ -248,6 +248,9 @@ namespace Calnenia
             if (u.StartsWith("about:") || u.StartsWith("data:")) return;
             if (IsSite(u))
             {
+                // The new page's title arrives before its load completes, so the offline page's
+                // hold on the title ends here.
+                offlineShown = false;
                 if (u.StartsWith("http://")) { e.Cancel = true; web.CoreWebView2.Navigate("https://" + u.Substring(7)); }
                 return;
             }

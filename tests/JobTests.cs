@@ -91,6 +91,7 @@ namespace Calnenia.Tests
             Assert.Equal("en", S.Lang);
             Ui.Run(() => Find(view, S.Get("retry")).PerformClick());
             Ui.Until(() => web.Source == Ui.Site + "en/", "the retry");
+            Assert.Equal("Today's markets — calnenia.net", Ui.Run(() => f.Text));
             Ui.Close(f);
         }
 
