@@ -407,8 +407,8 @@ namespace Calnenia
                         // Ticks / 600000000 counts whole minutes, and dividing by 10 changes the
                         // query value only every 10 minutes, so caches can serve it within that
                         // window.
-                        string j = await Http.GetStringAsync(Site + "data/quotes.json?v=" + (DateTime.UtcNow.Ticks / 600000000 / 10));
-                        quotesJson = j; quotesAt = DateTime.UtcNow;
+                        quotesJson = await Http.GetStringAsync(Site + "data/quotes.json?v=" + (DateTime.UtcNow.Ticks / 600000000 / 10));
+                        quotesAt = DateTime.UtcNow;
                     }
                     catch { quotesAt = DateTime.UtcNow.AddMinutes(-7); }
                 }
@@ -551,7 +551,7 @@ namespace Calnenia
                     var r = new Rectangle(p[0], p[1], p[2], p[3]);
                     // Saved bounds apply only if they meet the minimum form size and overlap a
                     // current screen's working area, so the window cannot reopen off-screen.
-                    if (r.Width >= 900 && r.Height >= 600 && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
+                    if (r.Width >= MinimumSize.Width && r.Height >= MinimumSize.Height && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
                     { StartPosition = FormStartPosition.Manual; Bounds = r; }
                 }
                 string m;

@@ -205,7 +205,7 @@ namespace Calnenia
             }
 
             // A site URL from the command line takes precedence over the default landing page.
-            c.Navigate(start ?? "https://calnenia.net/?source=windows");
+            c.Navigate(start ?? Site + "?source=windows");
             ticker.Start();
             // Not awaited, so the first price request runs while startup continues.
             RefreshPrice();
@@ -398,7 +398,7 @@ namespace Calnenia
             try
             {
                 // The ticks query string defeats caching, so each check gets a fresh file.
-                string j = await Http.GetStringAsync("https://calnenia.net/app/windows.json?t=" + DateTime.UtcNow.Ticks);
+                string j = await Http.GetStringAsync(Site + "app/windows.json?t=" + DateTime.UtcNow.Ticks);
                 string v = Regex.Match(j, "\"version\"\\s*:\\s*\"([0-9.]+)\"").Groups[1].Value;
                 if (v.Length > 0 && Newer(v, Program.Version))
                 {
@@ -449,7 +449,7 @@ namespace Calnenia
                     var r = new Rectangle(n[0], n[1], n[2], n[3]);
                     // Bounds are restored only when at least minimum size and still touching some
                     // screen, so a window cannot reopen off-screen after a monitor is removed.
-                    if (r.Width >= 900 && r.Height >= 600 && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
+                    if (r.Width >= MinimumSize.Width && r.Height >= MinimumSize.Height && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
                     { StartPosition = FormStartPosition.Manual; Bounds = r; }
                 }
                 if (kv.TryGetValue("max", out string mx) && mx == "1") WindowState = FormWindowState.Maximized;
