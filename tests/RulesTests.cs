@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Calnenia.Tests
 {
-    /// <summary>The rules the jobs rest on, through MainForm and S as the program builds them.</summary>
+    /// <summary>The rules the features rest on, through MainForm and S as the program builds them.</summary>
     public class RulesTests
     {
         [Fact]

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Calnenia.Tests
 {
-    /// <summary>One test a job of shared/PLAN.md, on the stand-ins of stubs/ (stubs/here.sh test).</summary>
-    public class JobTests
+    /// <summary>One test a feature, on the stand-ins of stubs/ (stubs/here.sh test).</summary>
+    public class FeatureTests
     {
         /// <summary>The build with the real WebView2 package, made beside src/ by the test project.</summary>
         static string RealExe()
