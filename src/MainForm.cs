@@ -69,7 +69,7 @@ namespace Calnenia
         /// One client is shared by all requests, and any request is abandoned after 20 seconds.
         /// </summary>
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        const string Site = "https://calnenia.net/";
+        const string SiteUrl = "https://calnenia.net/";
 
         /// <summary>
         /// selftest is the screenshot path, and null means normal use; start, when not null,
@@ -195,7 +195,7 @@ namespace Calnenia
                 string m = null; try { m = e.TryGetWebMessageAsString(); } catch { }
                 // The offline page posts "retry", which reloads the last good site page or the
                 // home page.
-                if (m == "retry") c.Navigate(lastSiteUrl ?? Site);
+                if (m == "retry") c.Navigate(lastSiteUrl ?? SiteUrl);
             };
             c.ProcessFailed += (o, e) => { try { c.Reload(); } catch { } };
             c.PermissionRequested += (o, e) =>
@@ -218,7 +218,7 @@ namespace Calnenia
                 guard.Tick += (o, e) => { guard.Stop(); Report("timed out"); ExitCode = 2; Close(); };
                 guard.Start();
             }
-            c.Navigate(start ?? (Site + "?source=windows"));
+            c.Navigate(start ?? (SiteUrl + "?source=windows"));
             ticker.Start();
             RefreshPrice();
             // The update check runs silently 20 seconds after start, and never during a self-test.
@@ -360,9 +360,9 @@ namespace Calnenia
         {
             var menu = new ContextMenuStrip { RightToLeft = S.Rtl ? RightToLeft.Yes : RightToLeft.No, ShowImageMargin = false };
             menu.Items.Add(S.Get("open"), null, (o, e) => BringBack());
-            menu.Items.Add(S.Get("home"), null, (o, e) => { BringBack(); web.CoreWebView2?.Navigate(Site); });
+            menu.Items.Add(S.Get("home"), null, (o, e) => { BringBack(); web.CoreWebView2?.Navigate(SiteUrl); });
             menu.Items.Add(S.Get("reload"), null, (o, e) => { BringBack(); web.CoreWebView2?.Reload(); });
-            menu.Items.Add(S.Get("inBrowser"), null, (o, e) => OpenExternal(web.CoreWebView2?.Source ?? Site));
+            menu.Items.Add(S.Get("inBrowser"), null, (o, e) => OpenExternal(web.CoreWebView2?.Source ?? SiteUrl));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(S.Get("update"), null, async (o, e) => await CheckUpdate(true));
             menu.Items.Add(new ToolStripSeparator());
@@ -407,7 +407,7 @@ namespace Calnenia
                         // Ticks / 600000000 counts whole minutes, and dividing by 10 changes the
                         // query value only every 10 minutes, so caches can serve it within that
                         // window.
-                        quotesJson = await Http.GetStringAsync(Site + "data/quotes.json?v=" + (DateTime.UtcNow.Ticks / 600000000 / 10));
+                        quotesJson = await Http.GetStringAsync(SiteUrl + "data/quotes.json?v=" + (DateTime.UtcNow.Ticks / 600000000 / 10));
                         quotesAt = DateTime.UtcNow;
                     }
                     catch { quotesAt = DateTime.UtcNow.AddMinutes(-7); }
@@ -496,13 +496,13 @@ namespace Calnenia
         {
             try
             {
-                string json = await Http.GetStringAsync(Site + "app/windows.json?t=" + DateTime.UtcNow.Ticks);
+                string json = await Http.GetStringAsync(SiteUrl + "app/windows.json?t=" + DateTime.UtcNow.Ticks);
                 string v = System.Text.RegularExpressions.Regex.Match(json, "\"version\"\\s*:\\s*\"([0-9.]+)\"").Groups[1].Value;
                 // An empty version means no match in the response, which counts as up to date.
                 if (v.Length > 0 && Newer(v, Program.Version))
                 {
                     // Stored so that clicking the balloon opens the download page.
-                    updateUrl = Site + "app/#windows";
+                    updateUrl = SiteUrl + "app/#windows";
                     tray.ShowBalloonTip(15000, S.Get("newTitle"), string.Format(S.Get("newText"), v), ToolTipIcon.Info);
                     return;
                 }

@@ -22,7 +22,7 @@ namespace Calnenia
     /// </summary>
     internal sealed class MainForm : Form
     {
-        const string Site = "https://calnenia.net/";
+        const string SiteUrl = "https://calnenia.net/";
         static readonly Color Bg = Color.FromArgb(10, 10, 10);
         /// <summary>
         /// One shared client for price and update requests; a stalled request gives up after 20
@@ -183,7 +183,7 @@ namespace Calnenia
                 string msg = null; try { msg = e.TryGetWebMessageAsString(); } catch { }
                 // Sent by the offline page's retry button; returns to the last site page, or home
                 // if none loaded yet.
-                if (msg == "retry") c.Navigate(lastSiteUrl ?? Site);
+                if (msg == "retry") c.Navigate(lastSiteUrl ?? SiteUrl);
             };
             c.ProcessFailed += (o, e) => { try { c.Reload(); } catch { } };
             c.PermissionRequested += (o, e) =>
@@ -205,7 +205,7 @@ namespace Calnenia
             }
 
             // A site URL from the command line takes precedence over the default landing page.
-            c.Navigate(start ?? Site + "?source=windows");
+            c.Navigate(start ?? SiteUrl + "?source=windows");
             ticker.Start();
             // Not awaited, so the first price request runs while startup continues.
             RefreshPrice();
@@ -340,9 +340,9 @@ namespace Calnenia
         {
             var m = new ContextMenuStrip { RightToLeft = S.Rtl ? RightToLeft.Yes : RightToLeft.No, ShowImageMargin = false };
             m.Items.Add(S.Get("open"), null, (o, e) => BringBack());
-            m.Items.Add(S.Get("home"), null, (o, e) => { BringBack(); web.CoreWebView2?.Navigate(Site); });
+            m.Items.Add(S.Get("home"), null, (o, e) => { BringBack(); web.CoreWebView2?.Navigate(SiteUrl); });
             m.Items.Add(S.Get("reload"), null, (o, e) => { BringBack(); web.CoreWebView2?.Reload(); });
-            m.Items.Add(S.Get("inBrowser"), null, (o, e) => OpenExternal(web.CoreWebView2?.Source ?? Site));
+            m.Items.Add(S.Get("inBrowser"), null, (o, e) => OpenExternal(web.CoreWebView2?.Source ?? SiteUrl));
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add(S.Get("update"), null, async (o, e) => await CheckUpdate(true));
             m.Items.Add(new ToolStripSeparator());
@@ -398,11 +398,11 @@ namespace Calnenia
             try
             {
                 // The ticks query string defeats caching, so each check gets a fresh file.
-                string j = await Http.GetStringAsync(Site + "app/windows.json?t=" + DateTime.UtcNow.Ticks);
+                string j = await Http.GetStringAsync(SiteUrl + "app/windows.json?t=" + DateTime.UtcNow.Ticks);
                 string v = Regex.Match(j, "\"version\"\\s*:\\s*\"([0-9.]+)\"").Groups[1].Value;
                 if (v.Length > 0 && Newer(v, Program.Version))
                 {
-                    updateUrl = Site + "app/#windows";
+                    updateUrl = SiteUrl + "app/#windows";
                     // Clicking this balloon opens updateUrl through BalloonClick.
                     tray.ShowBalloonTip(15000, S.Get("newTitle"), string.Format(S.Get("newText"), v), ToolTipIcon.Info);
                 }
